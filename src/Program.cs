@@ -20,10 +20,7 @@ internal static class Program
             // otherwise a launcher executable would be taken for the agent.
             var isWhatsAppLauncher = processName.Contains("WhatsAppLauncher", StringComparison.OrdinalIgnoreCase);
             var isWhatsAppAgent = !isWhatsAppLauncher && processName.Contains("WhatsApp", StringComparison.OrdinalIgnoreCase);
-            // This test does not exclude the WhatsApp names, so a process name containing both
-            // "Device" and "WhatsApp" sets two flags; the later chains check the WhatsApp flags
-            // first.
-            var isDeviceAgent = processName.Contains("Device", StringComparison.OrdinalIgnoreCase);
+            var isDeviceAgent = !isWhatsAppLauncher && !isWhatsAppAgent && processName.Contains("Device", StringComparison.OrdinalIgnoreCase);
             var isQuiet = args.Any(arg => string.Equals(arg, "--quiet", StringComparison.OrdinalIgnoreCase));
             var appFolder = GetArg(args, "--app") ?? (isWhatsAppLauncher ? "WhatsAppLauncher" : isWhatsAppAgent ? "WhatsAppAgent" : isDeviceAgent ? "DeviceAgent" : "PrintService");
             var displayName = GetArg(args, "--name") ?? (isWhatsAppLauncher ? "MiviRen WhatsApp Launcher" : isWhatsAppAgent ? "MiviRen WhatsApp Agent" : isDeviceAgent ? "MiviRen Device Agent" : "MiviRen Print Service");

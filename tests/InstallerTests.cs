@@ -40,12 +40,14 @@ public sealed class InstallerBuild : IDisposable
     public void Dispose() => Directory.Delete(temp, recursive: true);
 }
 
-public class InstallerTests : IClassFixture<InstallerBuild>
+public class InstallerTests : IClassFixture<InstallerBuild>, IDisposable
 {
     private readonly InstallerBuild build;
     private readonly string home = Directory.CreateTempSubdirectory().FullName;
 
     public InstallerTests(InstallerBuild build) => this.build = build;
+
+    public void Dispose() => Directory.Delete(home, recursive: true);
 
     // host: "mono", or the name of a copy of mono-sgen, whose name picks the preset.
     private (int ExitCode, string Error) Run(string host, params string[] args)
@@ -92,9 +94,10 @@ public class InstallerTests : IClassFixture<InstallerBuild>
         Assert.Equal("mine", File.ReadAllText(Path.Combine(app, "keep.txt")));
     }
 
-    // Only the Device Agent's folder is wiped.
+    // Only the Device Agent's folder is wiped; a WhatsApp name that also holds "Device" is not it.
     [Theory]
     [InlineData("DeviceAgentSetup", "DeviceAgent", false)]
+    [InlineData("WhatsAppDeviceSetup", "WhatsAppAgent", true)]
     public void PresetByExecutableNameWipesOnlyTheDeviceAgentFolder(string host, string appFolder, bool staleStays)
     {
         Run(host, "--run", "demo.exe");

@@ -45,7 +45,7 @@ internal static class Program
 
             // Running copies are stopped before extraction because files they hold open can make
             // the overwrite fail.
-            StopInstalledProcesses(processToStop, installDirectory);
+            StopInstalledProcesses(processToStop, runFileName, installDirectory);
             if (isDeviceAgent)
             {
                 // Only the device agent's folder is wiped, so files left over from its earlier
@@ -171,12 +171,17 @@ internal static class Program
         throw lastError ?? new IOException("Could not extract the installer payload.");
     }
 
-    private static void StopInstalledProcesses(string processName, string installDirectory)
+    private static void StopInstalledProcesses(string processName, string runFileName, string installDirectory)
     {
+        // Only the app's own executable is killed by name, machine-wide; a shared runtime such as
+        // node is left to the scans below, which stop only copies running from the install directory.
         // The name is killed both with and without ".exe", because the image name given to
         // taskkill must match the executable's full file name.
-        KillProcessImage(processName);
-        KillProcessImage(processName + ".exe");
+        if (string.Equals(Path.GetFileNameWithoutExtension(runFileName), processName, StringComparison.OrdinalIgnoreCase))
+        {
+            KillProcessImage(processName);
+            KillProcessImage(processName + ".exe");
+        }
 
         // This pass catches copies of the named process that are still running; only those running
         // from the install directory are killed.
@@ -196,6 +201,10 @@ internal static class Program
             catch
             {
                 // The process may have started under another account or exit while checking.
+            }
+            finally
+            {
+                process.Dispose();
             }
         }
 

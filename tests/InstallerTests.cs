@@ -125,6 +125,25 @@ public class InstallerTests : IClassFixture<InstallerBuild>, IDisposable
         Assert.Equal("payload demo.exe", File.ReadAllText(running));
     }
 
+    // The WhatsApp Agent stops "node": only the copy in its install folder, not others on the machine.
+    [Fact]
+    public void SharedRuntimeIsStoppedOnlyInTheInstallFolder()
+    {
+        Run("WhatsAppSetup", "--run", "demo.exe");
+        var inside = Path.Combine(AppFolder("WhatsAppAgent"), "node.exe");
+        var outside = Path.Combine(home, "node.exe");
+        File.Copy("/bin/sleep", inside);
+        File.Copy("/bin/sleep", outside);
+        using var insideSleeper = Process.Start(inside, "300")!;
+        using var outsideSleeper = Process.Start(outside, "300")!;
+
+        Run("WhatsAppSetup", "--run", "demo.exe");
+
+        Assert.True(insideSleeper.WaitForExit(5000));
+        Assert.False(outsideSleeper.HasExited);
+        outsideSleeper.Kill();
+    }
+
     [Fact]
     public void MissingStartupFileIsReportedOnStderrWithExitCode1()
     {

@@ -191,8 +191,7 @@ internal static class Program
             {
                 // Reading MainModule can throw for processes of other accounts or ones that have
                 // just exited.
-                var mainModule = process.MainModule;
-                var filePath = mainModule?.FileName;
+                var filePath = process.MainModule?.FileName;
                 if (filePath is not null && filePath.StartsWith(installDirectory, StringComparison.OrdinalIgnoreCase))
                 {
                     KillProcessTree(process);

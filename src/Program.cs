@@ -25,12 +25,8 @@ internal static class Program
             var appFolder = GetArg(args, "--app") ?? (isWhatsAppLauncher ? "WhatsAppLauncher" : isWhatsAppAgent ? "WhatsAppAgent" : isDeviceAgent ? "DeviceAgent" : "PrintService");
             var displayName = GetArg(args, "--name") ?? (isWhatsAppLauncher ? "MiviRen WhatsApp Launcher" : isWhatsAppAgent ? "MiviRen WhatsApp Agent" : isDeviceAgent ? "MiviRen Device Agent" : "MiviRen Print Service");
             var runFileName = GetArg(args, "--run") ?? (isWhatsAppLauncher ? "MiviRen.WhatsAppLauncher.exe" : isWhatsAppAgent ? "start-hidden.vbs" : isDeviceAgent ? "MiviRen.DeviceAgent.exe" : "MiviRen.PrintService.exe");
-            var processToStop = GetArg(args, "--process");
-            if (processToStop is null)
-            {
-                processToStop = isWhatsAppLauncher ? "MiviRen.WhatsAppLauncher" : isWhatsAppAgent ? "node" : isDeviceAgent ? "MiviRen.DeviceAgent" : "MiviRen.PrintService";
-            }
-            var runArguments = GetArg(args, "--args") ?? (isWhatsAppLauncher ? string.Empty : isWhatsAppAgent ? string.Empty : "--run-service");
+            var processToStop = GetArg(args, "--process") ?? (isWhatsAppLauncher ? "MiviRen.WhatsAppLauncher" : isWhatsAppAgent ? "node" : isDeviceAgent ? "MiviRen.DeviceAgent" : "MiviRen.PrintService");
+            var runArguments = GetArg(args, "--args") ?? (isWhatsAppLauncher || isWhatsAppAgent ? string.Empty : "--run-service");
             var startupName = GetArg(args, "--startup") ?? displayName;
             var desktopShortcut = GetArg(args, "--desktop") ?? (isWhatsAppAgent ? "open-whatsapp-agent.cmd" : null);
             var openUrl = GetArg(args, "--openUrl") ?? (isWhatsAppAgent ? "http://localhost:3001" : null);

@@ -15,12 +15,12 @@ internal static class Program
     {
         try
         {
-            var processName = Path.GetFileNameWithoutExtension(Environment.ProcessPath ?? string.Empty);
+            var installerName = Path.GetFileNameWithoutExtension(Environment.ProcessPath ?? string.Empty);
             // "WhatsAppLauncher" also contains "WhatsApp", so the launcher test must come first;
             // otherwise a launcher executable would be taken for the agent.
-            var isWhatsAppLauncher = processName.Contains("WhatsAppLauncher", StringComparison.OrdinalIgnoreCase);
-            var isWhatsAppAgent = !isWhatsAppLauncher && processName.Contains("WhatsApp", StringComparison.OrdinalIgnoreCase);
-            var isDeviceAgent = !isWhatsAppLauncher && !isWhatsAppAgent && processName.Contains("Device", StringComparison.OrdinalIgnoreCase);
+            var isWhatsAppLauncher = installerName.Contains("WhatsAppLauncher", StringComparison.OrdinalIgnoreCase);
+            var isWhatsAppAgent = !isWhatsAppLauncher && installerName.Contains("WhatsApp", StringComparison.OrdinalIgnoreCase);
+            var isDeviceAgent = !isWhatsAppLauncher && !isWhatsAppAgent && installerName.Contains("Device", StringComparison.OrdinalIgnoreCase);
             var isQuiet = args.Any(arg => string.Equals(arg, "--quiet", StringComparison.OrdinalIgnoreCase));
             var appFolder = GetArg(args, "--app") ?? (isWhatsAppLauncher ? "WhatsAppLauncher" : isWhatsAppAgent ? "WhatsAppAgent" : isDeviceAgent ? "DeviceAgent" : "PrintService");
             var displayName = GetArg(args, "--name") ?? (isWhatsAppLauncher ? "MiviRen WhatsApp Launcher" : isWhatsAppAgent ? "MiviRen WhatsApp Agent" : isDeviceAgent ? "MiviRen Device Agent" : "MiviRen Print Service");
